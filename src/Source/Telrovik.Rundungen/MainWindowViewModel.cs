@@ -346,26 +346,26 @@ namespace Telrovik.Rundungen
 
     public bool IsBasisForecast
     {
-      get => BasisType == BasisDto.BasisType.FO;
+      get => BasisType == BasisDto.BasisType.Forecast;
       set
       {
         if (IsBasisForecast == value)
           return;
         if (value)
-          BasisType = BasisDto.BasisType.FO;
+          BasisType = BasisDto.BasisType.Forecast;
         OnPropertyChanged(nameof(IsBasisForecast));
       }
     }
 
     public bool IsBasisPlan
     {
-      get => BasisType == BasisDto.BasisType.PL;
+      get => BasisType == BasisDto.BasisType.Plan;
       set
       {
         if (IsBasisPlan == value)
           return;
         if (value)
-          BasisType = BasisDto.BasisType.PL;
+          BasisType = BasisDto.BasisType.Plan;
         OnPropertyChanged(nameof(Basis));
         OnPropertyChanged(nameof(IsBasisPlan));
       }

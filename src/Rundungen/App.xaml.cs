@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Telrovik.Rundungen
+{
+    public partial class App : Application
+    {
+    }
+}

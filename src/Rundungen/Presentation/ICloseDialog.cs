@@ -1,0 +1,9 @@
+using System;
+
+namespace Telrovik.Rundungen.Presentation
+{
+    public interface ICloseDialog
+    {
+        Action<bool?> CloseDialog { set; }
+    }
+}

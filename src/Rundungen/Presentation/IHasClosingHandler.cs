@@ -1,0 +1,7 @@
+namespace Telrovik.Rundungen.Presentation
+{
+    public interface IHasClosingHandler
+    {
+        bool OnClose(object sender);
+    }
+}

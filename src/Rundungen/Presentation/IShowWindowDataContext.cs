@@ -1,0 +1,9 @@
+using System;
+
+namespace Telrovik.Rundungen.Presentation
+{
+    public interface IShowWindowDataContext
+    {
+        Func<object, bool?> ShowDialog { set; }
+    }
+}

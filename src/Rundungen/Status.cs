@@ -1,0 +1,10 @@
+namespace Telrovik.Rundungen
+{
+    public enum Status
+    {
+        NotStarted,
+        Running,
+        OK,
+        Error
+    }
+}

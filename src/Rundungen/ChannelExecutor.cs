@@ -137,7 +137,7 @@ namespace Telrovik.Rundungen
                     throw new ArgumentOutOfRangeException();
             }
 
-            return await ExecuteAsync(s => s.GetSums(basis, BusinessBaseControllingGroupType.Kostenart, BusinessBaseControllingGroupType.Kostenstelle, 1, 12, exprNode));
+            return await ExecuteAsync(s => s.GetSums(basis, BusinessBaseControllingGroupType.Kostenart, BusinessBaseControllingGroupType.Kostenträger, 1, 12, exprNode));
         }
 
         public async Task<IEnumerable<PlanungsbuchungDto>> GetExistingBuchungenAsync(BasisDto basis)

@@ -101,10 +101,13 @@ namespace Telrovik.Rundungen.Tests
         }
 
         [Fact]
-        public void OptionsAreSavedAndReadBackAtTheNextStart()
+        public void OptionsAndServerIdentityAreSavedAndReadBackAtTheNextStart()
         {
             try
             {
+                Settings.Default.ServiceUrl = "https://telrovik:8443/telrovik";
+                Settings.Default.SpnIdentity = "HTTP/telrovik";
+                Settings.Default.UpnIdentity = "admin@firma.de";
                 var viewModel = new MainWindowViewModel { IsTarget1000 = true, IsBasisForecast = true };
                 Settings.Default.Reload();
 
@@ -113,6 +116,8 @@ namespace Telrovik.Rundungen.Tests
                 Assert.False(next.IsTarget100);
                 Assert.True(next.IsBasisForecast);
                 Assert.False(next.IsBasisPlan);
+                Assert.Equal("HTTP/telrovik", next.SpnIdentity);
+                Assert.Equal("admin@firma.de", next.UpnIdentity);
             }
             finally
             {

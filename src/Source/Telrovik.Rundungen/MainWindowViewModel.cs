@@ -43,6 +43,8 @@ namespace Telrovik.Rundungen
     public MainWindowViewModel()
     {
       ServiceUrl = Properties.Settings.Default.ServiceUrl;
+      SpnIdentity = Properties.Settings.Default.SpnIdentity;
+      UpnIdentity = Properties.Settings.Default.UpnIdentity;
       Target = Properties.Settings.Default.Target;
       BasisType = (BasisDto.BasisType) Properties.Settings.Default.BasisType;
 

@@ -392,7 +392,7 @@ namespace Telrovik.Rundungen
         if (buchungenAsD.TryGetValue(false, out buchungenToDelete))
         {
           var progress = new Progress<double>(p => Progress = p / 2);
-          await DeleteExistingBuchungen(buchungenToDelete, progress, CancellationToken.None);
+          await DeleteExistingBuchungen(buchungenToDelete, progress, cts.Token);
         }
         else
           buchungenToDelete = Array.Empty<PlanungsbuchungDto>();
@@ -407,7 +407,7 @@ namespace Telrovik.Rundungen
           ? p => Progress = 0.5 + (p / 2)
           : (Action<double>) (p => Progress = p));
 
-        await CreateNewBuchungen(existingBuchungen, progress2, CancellationToken.None);
+        await CreateNewBuchungen(existingBuchungen, progress2, cts.Token);
 
         ExecutionStatus = Status.OK;
       }

@@ -166,15 +166,15 @@ namespace Telrovik.Rundungen
         {
             T createBooking<T>() where T : PlanungsbuchungDto, new()
             {
-                var u = new T();
-                u.Betrag = betrag;
-                u.Kostenart = new ControllingKostenartListDto { Id = kostenart.Id };
-                u.Kostenstelle = kostenstelle;
-                u.Kostenträger = kostenträger;
-                u.Periode = new DateTime(basis.Year, 1, 1);
-                u.Quelle = source;
-                u.Text = "○ Rundungsbuchung";
-                return u;
+                var buchung = new T();
+                buchung.Betrag = betrag;
+                buchung.Kostenart = new ControllingKostenartListDto { Id = kostenart.Id };
+                buchung.Kostenstelle = kostenstelle;
+                buchung.Kostenträger = kostenträger;
+                buchung.Periode = new DateTime(basis.Year, 1, 1);
+                buchung.Quelle = source;
+                buchung.Text = "○ Rundungsbuchung";
+                return buchung;
             }
 
             Action<ITelrovikService> saveAction;
@@ -184,11 +184,11 @@ namespace Telrovik.Rundungen
                     PlanbuchungDto buchung;
                     if (kostenart.Artikelplanung && artikelId.HasValue)
                     {
-                        var u = createBooking<ArtikelplanbuchungDto>();
-                        u.Artikel = new ArtikelListDto { Id = artikelId.Value };
-                        u.Menge = 1;
-                        u.Einzelpreis = betrag;
-                        buchung = u;
+                        var artikelbuchung = createBooking<ArtikelplanbuchungDto>();
+                        artikelbuchung.Artikel = new ArtikelListDto { Id = artikelId.Value };
+                        artikelbuchung.Menge = 1;
+                        artikelbuchung.Einzelpreis = betrag;
+                        buchung = artikelbuchung;
                     }
                     else
                         buchung = createBooking<PlanbuchungDto>();
@@ -200,11 +200,11 @@ namespace Telrovik.Rundungen
                     ForecastbuchungDto forecast;
                     if (kostenart.Artikelplanung && artikelId.HasValue)
                     {
-                        var o = createBooking<ArtikelforecastbuchungDto>();
-                        o.Artikel = new ArtikelListDto { Id = artikelId.Value };
-                        o.Menge = 1;
-                        o.Einzelpreis = betrag;
-                        forecast = o;
+                        var artikelforecast = createBooking<ArtikelforecastbuchungDto>();
+                        artikelforecast.Artikel = new ArtikelListDto { Id = artikelId.Value };
+                        artikelforecast.Menge = 1;
+                        artikelforecast.Einzelpreis = betrag;
+                        forecast = artikelforecast;
                     }
                     else
                         forecast = createBooking<ForecastbuchungDto>();

@@ -97,18 +97,18 @@ namespace Telrovik.Rundungen
 
     private void OnIdentitySettings(object parameter)
     {
-      var vmSpn = new IdentitySettings(SpnIdentity, UpnIdentity);
-      var result = ShowDialog(vmSpn);
+      var identitySettings = new IdentitySettings(SpnIdentity, UpnIdentity);
+      var result = ShowDialog(identitySettings);
 
       if (result == true)
       {
         SpnIdentity = null;
         UpnIdentity = null;
 
-        if (vmSpn.HasSpnIdentity)
-          SpnIdentity = vmSpn.SpnIdentity;
-        else if (vmSpn.HasUpnIdentity)
-          UpnIdentity = vmSpn.UpnIdentity;
+        if (identitySettings.HasSpnIdentity)
+          SpnIdentity = identitySettings.SpnIdentity;
+        else if (identitySettings.HasUpnIdentity)
+          UpnIdentity = identitySettings.UpnIdentity;
       }
     }
 
@@ -386,13 +386,13 @@ namespace Telrovik.Rundungen
         cts = new CancellationTokenSource();
 
         var buchungen = await channelExecutor.GetExistingBuchungenAsync(Basis);
-        var buchungenAsD = buchungen.GroupBy(b => b.PlanstandDatum.HasValue).ToDictionary(g => g.Key, g => g.AsEnumerable());
+        var buchungenByPlanstand = buchungen.GroupBy(b => b.PlanstandDatum.HasValue).ToDictionary(g => g.Key, g => g.AsEnumerable());
 
         IEnumerable<PlanungsbuchungDto> buchungenToDelete;
-        if (buchungenAsD.TryGetValue(false, out buchungenToDelete))
+        if (buchungenByPlanstand.TryGetValue(false, out buchungenToDelete))
         {
-          var progress = new Progress<double>(p => Progress = p / 2);
-          await DeleteExistingBuchungen(buchungenToDelete, progress, cts.Token);
+          var deleteProgress = new Progress<double>(p => Progress = p / 2);
+          await DeleteExistingBuchungen(buchungenToDelete, deleteProgress, cts.Token);
         }
         else
           buchungenToDelete = Array.Empty<PlanungsbuchungDto>();
@@ -400,14 +400,14 @@ namespace Telrovik.Rundungen
         Thread.Sleep(1000);
 
         IEnumerable<PlanungsbuchungDto> existingBuchungen;
-        if (!buchungenAsD.TryGetValue(true, out existingBuchungen))
+        if (!buchungenByPlanstand.TryGetValue(true, out existingBuchungen))
           existingBuchungen = Array.Empty<PlanungsbuchungDto>();
           
-          var progress2 = new Progress<double>(buchungenToDelete.Any()
+          var createProgress = new Progress<double>(buchungenToDelete.Any()
           ? p => Progress = 0.5 + (p / 2)
           : (Action<double>) (p => Progress = p));
 
-        await CreateNewBuchungen(existingBuchungen, progress2, cts.Token);
+        await CreateNewBuchungen(existingBuchungen, createProgress, cts.Token);
 
         ExecutionStatus = Status.OK;
       }
@@ -458,7 +458,7 @@ namespace Telrovik.Rundungen
       var kostenarten = sums.AGroupObjects.OfType<KostenartListDto>().ToDictionary(k => k.Id);
       var kostenträger = sums.BGroupObjects.OfType<KostenträgerListDto>().ToDictionary(k => k.Id);
 
-      var sums2 = sums.Values.GroupBy(v => v.AGroupId).Select(g =>
+      var kostenartSums = sums.Values.GroupBy(v => v.AGroupId).Select(g =>
         {
           var kostenart = kostenarten[g.Key.Value];
           KostenträgerListDto topKostenträger = null;
@@ -475,7 +475,7 @@ namespace Telrovik.Rundungen
         }).ToArray();
 
       var current = 0;
-      foreach (var (sum, kostenart, topKostenträger) in sums2)
+      foreach (var (sum, kostenart, topKostenträger) in kostenartSums)
       {
         var newSum = sum;
         // bestehende Buchungen von der neuen Summe abziehen
@@ -497,7 +497,7 @@ namespace Telrovik.Rundungen
           }
           await channelExecutor.CreateBuchungAsync(Basis, kostenart, Kostenstelle, topKostenträger, artikel, correctionValue);
         }
-        progress.Report(++current / (double)sums2.Count());
+        progress.Report(++current / (double)kostenartSums.Count());
         if (cancellationToken.IsCancellationRequested)
           throw new TaskCanceledException();
       }

@@ -405,7 +405,7 @@ namespace Telrovik.Rundungen
           
           var createProgress = new Progress<double>(buchungenToDelete.Any()
           ? p => Progress = 0.5 + (p / 2)
-          : (Action<double>) (p => Progress = p));
+          : p => Progress = p);
 
         await CreateNewBuchungen(existingBuchungen, createProgress, cts.Token);
 
@@ -489,8 +489,7 @@ namespace Telrovik.Rundungen
           if (kostenart.Artikelplanung)
           {
             var buchungen = await channelExecutor.GetArtikelbuchungen(Basis, kostenart.Id);
-            var i = buchungen.OfType<ArtikelplanbuchungDto>().GroupBy(b => b.Artikel.Id).OrderByDescending(g => g.Sum(b => b.Betrag)).FirstOrDefault()?.Key;
-            artikel = i
+            artikel = buchungen.OfType<ArtikelplanbuchungDto>().GroupBy(b => b.Artikel.Id).OrderByDescending(g => g.Sum(b => b.Betrag)).FirstOrDefault()?.Key
               ?? buchungen.OfType<ArtikelforecastbuchungDto>().GroupBy(b => b.Artikel.Id).OrderByDescending(g => g.Sum(b => b.Betrag)).FirstOrDefault()?.Key;
             if (artikel == null)
               throw new InvalidOperationException($"Für die Kostenart {kostenart} konnte nicht bestimmt werden, welches der am häufigsten verwendete Artikel ist.");
